@@ -51,6 +51,11 @@ namespace velrara.bluetooth
 		private static IntPtr hFile;
 
 		/// <summary>
+		/// The port this instance created, so that disposing it removes no port another instance holds
+		/// </summary>
+		private IntPtr myVirtualPortHandle = IntPtr.Zero;
+
+		/// <summary>
 		/// the bluetooth radio handler
 		/// </summary>
 		private BluetoothRadio radio;
@@ -142,12 +147,13 @@ namespace velrara.bluetooth
 		}
 
 		/// <summary>
-		/// VirtualPortHandle and hFile are static, so every instance shares them. -1 marks hFile as
-		/// not open, which is what removeVirtualPort and CreateVirtualPort test.
+		/// VirtualPortHandle and hFile are static, so every instance shares them; they are reset only
+		/// while no port is open. -1 marks hFile as not open, which is what removeVirtualPort and
+		/// CreateVirtualPort test.
 		/// </summary>
 		private void init()
 		{
-			if (!myDesignMode)
+			if (!myDesignMode && VirtualPortHandle == IntPtr.Zero)
 			{
 				VirtualPortHandle = IntPtr.Zero;
 				hFile = (IntPtr)(-1);
@@ -186,13 +192,16 @@ namespace velrara.bluetooth
 			IntPtr regKey = IntPtr.Zero;
 			// This early return comes before the try, so it fires neither InquiryBegin nor
 			// InquiryEnd.
-			if (discoverying) 
+			lock (this)
 			{
-				return;
+				if (discoverying) 
+				{
+					return;
+				}
+				discoverying = true;
 			}
 			try
 			{
-				discoverying = true;
 				Cursor.ShowWaitCursor(true);
 
 				if (InquiryBegin != null) 
@@ -336,6 +345,7 @@ namespace velrara.bluetooth
 				return false;
 			}
 			VirtualPortHandle = DLBT.CreateVirtualPort(type, index, ref bta);
+			myVirtualPortHandle = VirtualPortHandle;
 			if (VirtualPortHandle != IntPtr.Zero)
 			{
 				if (createFile) 
@@ -357,6 +367,7 @@ namespace velrara.bluetooth
 							// If removal fails the handle is kept, so a later removeVirtualPort
 							// can try again.
 							VirtualPortHandle = IntPtr.Zero;
+							myVirtualPortHandle = IntPtr.Zero;
 							return false;
 						}
 						else
@@ -388,6 +399,7 @@ namespace velrara.bluetooth
 			}
 			DLBT.RemoveVirtualPort(VirtualPortHandle);
 			VirtualPortHandle = IntPtr.Zero;
+			myVirtualPortHandle = IntPtr.Zero;
 			return true;
 		}
 		/// <summary>
@@ -405,8 +417,11 @@ namespace velrara.bluetooth
 			{
 				return -1;
 			}
-			// WriteFile's success flag is dropped; only the byte count is returned.
-			ComApi.WriteBytes(hFile, buf, out NumberOfBytesWritten);
+			// A failed WriteFile, e.g. on a port created without its file, gives -1.
+			if (!ComApi.WriteBytes(hFile, buf, out NumberOfBytesWritten))
+			{
+				return -1;
+			}
 			return NumberOfBytesWritten;
 		}
 
@@ -424,7 +439,10 @@ namespace velrara.bluetooth
 				return -1;
 			}
 			// Text is sent as ASCII, so the count is one byte per character.
-			ComApi.WriteString(hFile, text, out NumberOfBytesWritten);
+			if (!ComApi.WriteString(hFile, text, out NumberOfBytesWritten))
+			{
+				return -1;
+			}
 			return NumberOfBytesWritten;
 		}
 		
@@ -434,8 +452,11 @@ namespace velrara.bluetooth
 		public void RadioOn()
 		{
 			getRadio();
-			// getRadio may leave radio null, and this line then throws.
-			radio.BluetoothRadioMode = BluetoothRadioMode.Connectable;
+			// getRadio may leave radio null (design mode, or no radio), and then nothing is switched.
+			if (radio != null)
+			{
+				radio.BluetoothRadioMode = BluetoothRadioMode.Connectable;
+			}
 		}
 		/// <summary>
 		/// rende visibile il dispositivo alle inquiry dei dispositivi remoti
@@ -443,7 +464,10 @@ namespace velrara.bluetooth
 		public void RadioDiscoverable()
 		{
 			getRadio();
-			radio.BluetoothRadioMode = BluetoothRadioMode.Discoverable;
+			if (radio != null)
+			{
+				radio.BluetoothRadioMode = BluetoothRadioMode.Discoverable;
+			}
 		}
 		/// <summary>
 		/// disattiva la radio
@@ -451,7 +475,10 @@ namespace velrara.bluetooth
 		public void RadioOff()
 		{
 			getRadio();
-			radio.BluetoothRadioMode = BluetoothRadioMode.Off;
+			if (radio != null)
+			{
+				radio.BluetoothRadioMode = BluetoothRadioMode.Off;
+			}
 		}
 
 		private void InsertInRegistry(string DeviceName, ulong btAddress,IntPtr btRootKey)
@@ -481,14 +508,17 @@ namespace velrara.bluetooth
 			// Walks the native lookup list instead of running an inquiry, and stops at the first
 			// null name.
 			getRadio();
-			if (discoverying) 
+			lock (this)
 			{
-				return false;
+				if (discoverying) 
+				{
+					return false;
+				}
+				discoverying = true;
 			}
 			IntPtr regKey = IntPtr.Zero;
 			try
 			{
-				discoverying = true;
 				if (InquiryBegin != null) 
 				{
 					InquiryBegin(this);
@@ -524,12 +554,15 @@ namespace velrara.bluetooth
 							DebugMessage("device name was not null...");
 						}
 						this.InsertInRegistry(DeviceName, btaddr, regKey);
-						// ++count makes the index 1-based here, and the handler's return value is
-						// ignored, so it cannot stop the walk.
+						// ++count makes the index 1-based here, and a false return from the handler
+						// ends the walk.
 						if (DeviceFound != null) 
 						{
 							//Fired on every device detected
-							DeviceFound(this, ++count, DeviceName, btaddr);
+							if (!DeviceFound(this, ++count, DeviceName, btaddr))
+							{
+								break;
+							}
 						}
 					}
 					else
@@ -571,7 +604,7 @@ namespace velrara.bluetooth
 			get 
 			{
 				getRadio();
-				if (myDesignMode) 
+				if (myDesignMode || radio == null) 
 				{
 					return null;
 				}
@@ -609,13 +642,14 @@ namespace velrara.bluetooth
 		}
 
 		/// <summary>
-		/// Runs at most once because of disposed, and removes the port only outside design mode.
+		/// Runs at most once because of disposed, and removes the port only outside design mode and
+		/// only when this instance created it.
 		/// </summary>
 		public void Dispose()
 		{
 			if (!disposed)
 			{
-				if (!myDesignMode)
+				if (!myDesignMode && VirtualPortHandle == myVirtualPortHandle)
 				{
 					//TAG: RIMUOVI PORTA
 					this.removeVirtualPort();
@@ -684,6 +718,8 @@ namespace velrara.bluetooth
 			{
 				components.Dispose();
 			}
+			// Component.Dispose(), the container and the finalizer come here, so the port is released too.
+			Dispose();
 			base.Dispose( disposing );
 		}
 		/// <summary> 
