@@ -155,7 +155,6 @@ namespace velrara.bluetooth
 		{
 			if (!myDesignMode && VirtualPortHandle == IntPtr.Zero)
 			{
-				VirtualPortHandle = IntPtr.Zero;
 				hFile = (IntPtr)(-1);
 			}
 		}
@@ -410,10 +409,8 @@ namespace velrara.bluetooth
 		public int WriteBytesToSerialPort(byte [] buf)
 		{
 			int NumberOfBytesWritten;
-			IntPtr nullPtr = new IntPtr();
-			// A new IntPtr is zero, so this means no port has been created. The write itself goes
-			// through hFile.
-			if (nullPtr.Equals(VirtualPortHandle))
+			// No port has been created. The write itself goes through hFile.
+			if (VirtualPortHandle == IntPtr.Zero)
 			{
 				return -1;
 			}
@@ -433,8 +430,7 @@ namespace velrara.bluetooth
 		public int WriteTextToSerialPort(string text)
 		{
 			int NumberOfBytesWritten;
-			IntPtr nullPtr = new IntPtr();
-			if (nullPtr.Equals(VirtualPortHandle))
+			if (VirtualPortHandle == IntPtr.Zero)
 			{
 				return -1;
 			}
@@ -489,8 +485,6 @@ namespace velrara.bluetooth
 			IntPtr regKey = Registry.CreateKey(btRootKey, BTAddress);
 			Registry.SetValue (regKey, "name", DeviceName);
 			Registry.CloseKey(regKey);
-			
-			return;
 		}
 
 		/// <summary>
@@ -670,8 +664,7 @@ namespace velrara.bluetooth
 				try
 				{
 					regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),@"Software\Microsoft\Bluetooth\Device\Generic");
-					ArrayList keysName = new ArrayList();
-					keysName = Registry.GetSubKeyNames(regKey);
+					ArrayList keysName = Registry.GetSubKeyNames(regKey);
 					foreach (string keyN in keysName)
 					{
 						Registry.DeleteKey (regKey, keyN);

@@ -49,11 +49,10 @@ namespace velrara.bluetooth
 
 		public static bool WriteBytes(IntPtr hFile, byte [] buf, out int NumberOfBytesWritten)
 		{
-			byte [] buffer = buf;
 			// Same empty-buffer rule as WriteString: nothing is written and true is returned.
-			if (buffer.Length > 0)
+			if (buf.Length > 0)
 			{
-				return WriteFile(hFile, ref buffer[0], buffer.Length,out NumberOfBytesWritten, IntPtr.Zero);
+				return WriteFile(hFile, ref buf[0], buf.Length,out NumberOfBytesWritten, IntPtr.Zero);
 			}
 			else
 			{
