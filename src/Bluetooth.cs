@@ -220,7 +220,7 @@ namespace velrara.bluetooth
 				}
 
 				// One key is opened for all devices and closed in the finally block.
-				regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),@"Software\Microsoft\Bluetooth\Device\Generic");
+				regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),BTUtility.BT_DEVICE_KEY_NAME);
 				if(DiscoveredDevice >= 1)
 				{
 					bool fermaDiscovery = false;
@@ -524,7 +524,7 @@ namespace velrara.bluetooth
 					DevicesCountFound(this,10);
 				}
 
-				regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),@"Software\Microsoft\Bluetooth\Device\Generic");
+				regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),BTUtility.BT_DEVICE_KEY_NAME);
 				string DeviceName;
 				ulong btaddr;
 				uint count = 0;
@@ -608,8 +608,8 @@ namespace velrara.bluetooth
 			}
 		}
 		/// <summary>
-		/// Copies the DLBT lookup imports. BT_DEVICE_KEY_NAME equals the path literal used
-		/// elsewhere in this class.
+		/// Copies the DLBT lookup imports. BT_DEVICE_KEY_NAME is the registry key that discovery
+		/// writes to and ClearDiscoveredDevices empties.
 		/// </summary>
 		class BTUtility
 		{
@@ -663,7 +663,7 @@ namespace velrara.bluetooth
 				IntPtr regKey = IntPtr.Zero;
 				try
 				{
-					regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),@"Software\Microsoft\Bluetooth\Device\Generic");
+					regKey = Registry.CreateKey(Registry.GetRootKey(Registry.HKey.LOCAL_MACHINE),BTUtility.BT_DEVICE_KEY_NAME);
 					ArrayList keysName = Registry.GetSubKeyNames(regKey);
 					foreach (string keyN in keysName)
 					{
