@@ -95,13 +95,13 @@ namespace velrara.bluetooth
 		/// Runs one discovery on its own thread: type true calls discovery(), false calls
 		/// discoveryALTERNATIVO(). Exceptions are swallowed so the thread just ends.
 		/// </summary>
-		private class MyTask
+		private class DiscoveryTask
 		{
 			Thread m_thread;
-			public MyTask(Bluetooth _o, bool _type)
+			public DiscoveryTask(Bluetooth _owner, bool _type)
 			{
 				type = _type;
-				o = _o;
+				owner = _owner;
 				m_thread = new Thread(new ThreadStart(Worker));
 			}
 			
@@ -111,18 +111,18 @@ namespace velrara.bluetooth
 				{
 					if (type)
 					{
-						o.discovery();
+						owner.discovery();
 					}
 					else
 					{
-						o.discoveryALTERNATIVO();
+						owner.discoveryALTERNATIVO();
 					}
 				}
 				catch (Exception)
 				{}
 			}
 			private bool type;
-			private Bluetooth o;
+			private Bluetooth owner;
 			public void start()
 			{
 				m_thread.Start();
@@ -320,7 +320,7 @@ namespace velrara.bluetooth
 		{
 			if (threaded) 
 			{
-				MyTask t = new MyTask(this, true);
+				DiscoveryTask t = new DiscoveryTask(this, true);
 				t.start();
 			}
 			else 
@@ -492,7 +492,7 @@ namespace velrara.bluetooth
 		/// </summary>
 		private void DiscoveryALTERNATIVO()
 		{
-			MyTask t = new MyTask(this, false);
+			DiscoveryTask t = new DiscoveryTask(this, false);
 			t.start();
 		}
 
