@@ -147,7 +147,7 @@ namespace velrara.bluetooth
 		}
 
 		/// <summary>
-		/// VirtualPortHandle and hFile are static, so every instance shares them; they are reset only
+		/// VirtualPortHandle and hFile are static, so every instance shares them; hFile is reset only
 		/// while no port is open. -1 marks hFile as not open, which is what removeVirtualPort and
 		/// CreateVirtualPort test.
 		/// </summary>
